@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+
+namespace MangaForYou.Class
+{
+    public class ISHelper
+    {
+        /// <summary>
+        /// Unpacks the archive Shared/Transfers/&lt;requestTag&gt; into
+        /// Shared/Download/&lt;manga&gt;/&lt;chapter&gt;. Any failure outside a single entry is
+        /// shown to the user as a message box.
+        /// </summary>
+        public static void WorkWithZipFile(string requestTag)
+        {
+            try
+            {
+                using (IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication())
+                {
+                    string ext = "";
+                    string fileName = "";
+
+                    string[] strs = requestTag.Split(new char[] { '@' });
+                    int chapterId = int.Parse(strs[0]);
+                    string mangaName = strs[1];
+                    string chapterName = strs[2].Substring(0, strs[2].LastIndexOf("."));
+
+                    string unzipPath = string.Format("Shared/Download/{0}/{1}", mangaName, chapterName);
+
+                    // The manga folder is created before the chapter folder inside it.
+                    if (!isoFile.DirectoryExists(@"Shared/Download/" + mangaName))
+                    {
+                        isoFile.CreateDirectory(@"Shared/Download/" + mangaName);
+                    }
+                    // Resource is created only together with a new chapter folder.
+                    if (!isoFile.DirectoryExists(unzipPath))
+                    {
+                        isoFile.CreateDirectory(unzipPath);
+                        isoFile.CreateDirectory(string.Format("{0}/Resource", unzipPath));
+                    }
+
+                    string fileUri = string.Format("Shared/Transfers/{0}", requestTag);
+                    SharpGIS.UnZipper unzipper = new SharpGIS.UnZipper(new IsolatedStorageFileStream(fileUri, FileMode.Open, isoFile));
+
+                    foreach (var i in unzipper.FileNamesInZip)
+                    {
+                        try
+                        {
+                            // Entries with an empty name or any ".." segment are skipped, so
+                            // writes stay under unzipPath.
+                            if (!StaysInFolder(i))
+                            {
+                                continue;
+                            }
+                            // The extension is the text after the last '.' and is compared
+                            // case-sensitively. For example, "p/01.JPG" gives "JPG", matches
+                            // neither branch and is not extracted.
+                            ext = i.Substring(i.LastIndexOf(".") + 1);
+                            Stream stream = unzipper.GetFileStream(i);
+
+                            // Pages keep their path inside the archive, relative to unzipPath.
+                            if (ext == "htm")
+                            {
+                                try
+                                {
+                                    StreamReader textReader = new StreamReader(stream);
+                                    string text = textReader.ReadToEnd();
+
+                                    StreamWriter textWriter = new StreamWriter(new IsolatedStorageFileStream(string.Format("{0}/{1}", unzipPath, i), FileMode.Create, isoFile));
+                                    textWriter.Write(text);
+                                    textWriter.Close();
+                                }
+                                catch (Exception)
+                                {
+                                }
+                            }
+
+                            if (ext == "jpg" || ext == "png")
+                            {
+                                try
+                                {
+                                    // Images are flattened into Resource by file name, so
+                                    // same-named images from different folders overwrite each
+                                    // other.
+                                    fileName = i.Substring(i.LastIndexOf("/") + 1);
+                                    IsolatedStorageFileStream fileStream = isoFile.CreateFile(string.Format("{0}/Resource/{1}", unzipPath, fileName));
+                                    // The whole entry is read into one buffer sized to the
+                                    // stream's length. Large images can throw
+                                    // OutOfMemoryException, which is reported to the user.
+                                    byte[] buffer = new byte[stream.Length];
+                                    stream.Read(buffer, 0, buffer.Length);
+                                    fileStream.Write(buffer, 0, buffer.Length);
+                                    fileStream.Flush();
+                                    fileStream.Close();
+                                }
+                                catch (OutOfMemoryException ome)
+                                {
+                                    System.Windows.MessageBox.Show("There is not enough memory to unzip file. Delete chapter and download again.");
+                                }
+                                catch (Exception)
+                                {
+                                }
+                            }
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+
+                    isoFile.Dispose();
+                }
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Rejects empty names and any '/' or '\' separated segment equal to "..".
+        /// </summary>
+        private static bool StaysInFolder(string entryName)
+        {
+            if (string.IsNullOrEmpty(entryName))
+            {
+                return false;
+            }
+            foreach (string part in entryName.Split(new char[] { '/', '\\' }))
+            {
+                if (part == "..")
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+    }
+}
