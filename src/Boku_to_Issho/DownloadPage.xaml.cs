@@ -1,8 +1,6 @@
 using Microsoft.Phone.BackgroundTransfer;
 using Microsoft.Phone.Controls;
-using Microsoft.Phone.Info;
 using Microsoft.Phone.Shell;
-using Microsoft.Phone.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -11,7 +11,6 @@ using Microsoft.Phone.BackgroundTransfer;
 using System;
 using System.IO;
 using System.ComponentModel;
-using System.Windows.Threading;
 using System.IO.IsolatedStorage;
 using MangaForYou.Class;
 

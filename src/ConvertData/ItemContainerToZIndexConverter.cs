@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Controls;
-using System.Windows.Media.Animation;
 
 namespace ConvertData
 {
