@@ -7,7 +7,7 @@ namespace MangaForYou.Class
     public class ISHelper
     {
         /// <summary>
-        /// Unpacks the archive Shared/Transfers/&lt;requestTag&gt; into
+        /// Unpacks the archive shared/transfers/&lt;requestTag&gt; into
         /// Shared/Download/&lt;manga&gt;/&lt;chapter&gt;. Any failure outside a single entry is
         /// shown to the user as a message box.
         /// </summary>
@@ -39,10 +39,10 @@ namespace MangaForYou.Class
                         isoFile.CreateDirectory(string.Format("{0}/Resource", unzipPath));
                     }
 
-                    string fileUri = string.Format("Shared/Transfers/{0}", requestTag);
-                    SharpGIS.UnZipper unzipper = new SharpGIS.UnZipper(new IsolatedStorageFileStream(fileUri, FileMode.Open, isoFile));
+                    string fileUri = string.Format("shared/transfers/{0}", requestTag);
+                    MangaForYou.UnZipper unzipper = new MangaForYou.UnZipper(new IsolatedStorageFileStream(fileUri, FileMode.Open, isoFile));
 
-                    foreach (var i in unzipper.FileNamesInZip)
+                    foreach (var i in unzipper.GetFileNamesInZip())
                     {
                         try
                         {
