@@ -14,8 +14,7 @@ using System.IO.IsolatedStorage;
 
 using System.Windows.Media.Imaging;
 
-using Boku.ViewModel;
-using Boku_to_Issho.Resources;
+using DBViewModel.ViewModel;
 
 namespace Boku_to_Issho
 {
@@ -74,8 +73,8 @@ namespace Boku_to_Issho
                 return;
             }
 
-            // The page images are every file directly under this folder; the order GetFileNames
-            // returns sets the page order, and index picks from it.
+            // The page images are every file directly under this folder, in the order of their
+            // names, and index picks from it.
             path = "Shared/Download/" + strMangaName + "/" + strChapterFileName + "/Resource/";
             searchPattern = path + "*";
 
@@ -84,6 +83,8 @@ namespace Boku_to_Issho
                 using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
                 {
                     listFileNames = isf.GetFileNames(searchPattern);
+                    // Isolated storage hands the names out in no set order.
+                    Array.Sort(listFileNames, StringComparer.Ordinal);
                 }
 
                 // An empty folder makes listFileNames[index] throw inside SetSourceForImage, which
