@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
-using System.Windows.Shapes;
 using System.IO.IsolatedStorage;
 using System.IO;
 using System.Windows.Resources;
@@ -58,9 +54,15 @@ public class FindingExistingFilesAndDirectories
     public static List<String> GetAllFiles(String pattern, IsolatedStorageFile storeFile)
     {
         String fName = System.IO.Path.GetFileName(pattern);
+        // The directories found are relative to the pattern's own directory.
+        String dirName = System.IO.Path.GetDirectoryName(pattern);
+        if (dirName != "")
+        {
+            dirName = dirName + "/";
+        }
         List<String> fNames = new List<String>(storeFile.GetFileNames(pattern));
         foreach (String sdir in GetAllDirectories(pattern,storeFile))
-            foreach (String filename in storeFile.GetFileNames(sdir + "/" + fName))
+            foreach (String filename in storeFile.GetFileNames(dirName + sdir + "/" + fName))
                 fNames.Add(sdir + "/" + filename);
 
         return fNames;
