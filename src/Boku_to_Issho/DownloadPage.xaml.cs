@@ -169,21 +169,25 @@ namespace Boku_to_Issho
                     // Nothing to do while the transfer is in progress.
                     break;
 
-                // Every waiting state ends the same way: the chapter goes back to needing a
-                // download and the request is removed.
+                // Every waiting state is noted for its warning and ends the same way: the chapter
+                // goes back to needing a download and the request is removed.
                 case TransferStatus.WaitingForExternalPower:
+                    WaitingForExternalPower = true;
                     DownloadError(transfer);
                     break;
 
                 case TransferStatus.WaitingForExternalPowerDueToBatterySaverMode:
+                    WaitingForExternalPowerDueToBatterySaverMode = true;
                     DownloadError(transfer);
                     break;
 
                 case TransferStatus.WaitingForNonVoiceBlockingNetwork:
+                    WaitingForNonVoiceBlockingNetwork = true;
                     DownloadError(transfer);
                     break;
 
                 case TransferStatus.WaitingForWiFi:
+                    WaitingForWiFi = true;
                     DownloadError(transfer);
                     break;
             }
