@@ -1,0 +1,96 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Boku_to_Issho;
+using Microsoft.Phone.BackgroundTransfer;
+using Xunit;
+
+namespace Boku.Tests
+{
+    public class DownloadTests : PhoneTest
+    {
+        [Fact]
+        public void Download_queues_the_chapter_and_a_finished_transfer_unpacks_every_page()
+        {
+            Run("tap 0 Download", "ok");
+            Assert.Equal(2, Chapter(1).IsDownloaded);
+            Assert.Single(BackgroundTransferService.Requests);
+
+            Run("transfers");
+            Assert.Equal(1, Chapter(1).IsDownloaded);
+            Assert.Equal(Enumerable.Range(1, 8).Select(page => string.Format("{0:000}.png", page)),
+                Store.GetFileNames("Shared/Download/SampleSeries/chapter01/Resource/*").OrderBy(name => name));
+            Assert.Empty(BackgroundTransferService.Requests);
+        }
+
+        [Fact]
+        public void A_failed_status_code_removes_the_request_and_leaves_the_chapter_queued()
+        {
+            Run();
+            Chapter(1).ChapterFileLink = "http://localhost:8000/SampleSeries/missing.zip";
+            App.ViewModel.SaveChangesToDB();
+
+            Run("tap 0 Download", "ok", "transfers");
+            Assert.Empty(BackgroundTransferService.Requests);
+            Assert.Equal(2, Chapter(1).IsDownloaded);
+            Assert.False(Store.DirectoryExists("Shared/Download/SampleSeries/chapter01"));
+        }
+
+        [Fact]
+        public void A_waiting_state_puts_the_chapter_back_and_removes_the_request()
+        {
+            string shown = Run("tap 0 Download", "ok", "condition WaitingForWiFi");
+            Assert.Contains("message: This device does not have wifi or  network connection.", shown);
+            Assert.Equal(0, Chapter(1).IsDownloaded);
+            Assert.Empty(BackgroundTransferService.Requests);
+        }
+
+        [Fact]
+        public void Download_is_refused_at_three_queued_and_for_a_chapter_not_in_state_0()
+        {
+            string shown = Run("tap 0 Download", "ok", "tap 0 Download", "tap 1 Download", "ok", "tap 2 Download", "ok");
+            Assert.Contains("message: Logic was wrong", shown);
+            Assert.Equal(3, BackgroundTransferService.Requests.Count());
+
+            App.ViewModel.UpdateNeedToDownloadByChapterId(1);
+            shown = Run("tap 0 Download", "ok");
+            Assert.Contains("message: The maximum number of background file transfer requests", shown);
+            Assert.Contains("message: Cannot download this content. Try again.", shown);
+            Assert.Equal(0, Chapter(1).IsDownloaded);
+            Assert.Equal(3, BackgroundTransferService.Requests.Count());
+        }
+
+        [Fact]
+        public void Downloads_page_lists_the_transfers_and_cancel_puts_the_chapter_back()
+        {
+            string shown = Run("tap 0 Download", "ok", "tap 1 Download", "ok", "tap downloads", "tap 0 cancel", "cancel", "tap 0 cancel", "ok", "show");
+            Assert.Contains("downloads\n[0] Waiting 0 / 0 <cancel>\n[1] Waiting 0 / 0 <cancel>\n", shown);
+            Assert.EndsWith("downloads\n[0] Waiting 0 / 0 <cancel>\napp bar: home | download | about\n", shown);
+            Assert.Equal(0, Chapter(1).IsDownloaded);
+            Assert.Equal(2, Chapter(2).IsDownloaded);
+            Assert.Equal("2@SampleSeries@chapter02.zip", BackgroundTransferService.Requests.Single().Tag);
+        }
+
+        [Fact]
+        public void Downloads_page_warns_once_for_transfers_left_waiting()
+        {
+            Run();
+            foreach (int chapterId in new[] { 1, 2 })
+            {
+                string tag = string.Format("{0}@SampleSeries@chapter0{0}.zip", chapterId);
+                BackgroundTransferService.Add(new BackgroundTransferRequest(new Uri("http://localhost:8000/SampleSeries/" + tag.Split('@')[2]))
+                {
+                    Tag = tag,
+                    DownloadLocation = new Uri("shared/transfers/" + tag, UriKind.Relative),
+                });
+                App.ViewModel.UpdateDownloadingById(chapterId);
+            }
+            BackgroundTransferService.ReportCondition(TransferStatus.WaitingForWiFi);
+
+            string shown = Run("tap downloads");
+            Assert.Single(Regex.Matches(shown, "waiting for a WiFi connection"));
+            Assert.Contains("There are no downloads.", shown);
+            Assert.Equal(0, Chapter(2).IsDownloaded);
+        }
+    }
+}
