@@ -47,7 +47,6 @@ namespace Microsoft.Phone.BackgroundTransfer
         public long StatusCode { get; private set; }
         public long BytesReceived { get; private set; }
         public long TotalBytesToReceive { get; private set; }
-        public Exception TransferError { get; private set; }
 
         public event EventHandler<BackgroundTransferEventArgs> TransferStatusChanged;
         public event EventHandler<BackgroundTransferEventArgs> TransferProgressChanged;
@@ -73,10 +72,9 @@ namespace Microsoft.Phone.BackgroundTransfer
                     if (response.IsSuccessStatusCode) Save(response.Content.ReadAsStream());
                 }
             }
-            catch (HttpRequestException ex)
+            catch (HttpRequestException)
             {
-                // No server answered: completed without a status code, as the phone reports it.
-                TransferError = ex;
+                // No server answered: the transfer completes without a status code.
             }
             SetStatus(TransferStatus.Completed);
         }

@@ -72,7 +72,7 @@ namespace Microsoft.Phone.Controls
             catch (Exception ex)
             {
                 Exception cause = ex.InnerException ?? ex;
-                var failed = new NavigationFailedEventArgs(source, cause);
+                var failed = new NavigationFailedEventArgs();
                 NavigationFailed?.Invoke(this, failed);
                 if (failed.Handled) return;
                 throw cause;
@@ -81,7 +81,7 @@ namespace Microsoft.Phone.Controls
             int query = uri.IndexOf('?');
             page.NavigationService = new NavigationService(this);
             page.NavigationContext = new NavigationContext(query < 0 ? "" : uri.Substring(query + 1));
-            var args = new NavigationEventArgs(source, page);
+            var args = new NavigationEventArgs();
             (Content as PhoneApplicationPage)?.NavigatedFrom(args);
             Content = page;
             Navigated?.Invoke(this, args);
