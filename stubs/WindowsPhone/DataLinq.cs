@@ -47,10 +47,11 @@ namespace System.Data.Linq
                 foreach (Type type in entities)
                 {
                     var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(type));
+                    List<MemberInfo> columns = Columns(type);
                     foreach (XElement row in database.Elements(type.Name))
                     {
                         object created = Activator.CreateInstance(type);
-                        foreach (MemberInfo column in Columns(type))
+                        foreach (MemberInfo column in columns)
                         {
                             string value = (string)row.Attribute(column.Name);
                             if (value != null) SetValue(column, created, Convert.ChangeType(value, ValueType(column), CultureInfo.InvariantCulture));
