@@ -1,7 +1,8 @@
-// Stand-in for the phone: does the phone's part and no more. It creates the App, raises Launching,
-// navigates to /MainPage.xaml and then reads typed commands (see README.md): show the page, tap a
-// button, answer a message box when asked, let queued transfers run, report a phone condition,
-// swipe, drag, pinch, tap, double tap or hold on the reader, quit.
+// Stand-in for the phone: does the phone's part and no more. It gives back the transfers left queued
+// by an earlier run, creates the App, raises Launching, navigates to /MainPage.xaml and then reads
+// typed commands (see README.md): show the page, tap a button, answer a message box when asked, let
+// queued transfers run, report a phone condition, swipe, drag, pinch, tap, double tap or hold on
+// the reader, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -40,6 +41,7 @@ namespace PhoneHost
             MessageBox.Handler = Answer;
             if (!Guard(() =>
             {
+                BackgroundTransferService.Load();
                 app = new App();
                 PhoneApplicationService.Current.RaiseLaunching();
                 app.RootFrame.Navigate(new Uri("/MainPage.xaml", UriKind.Relative));
@@ -128,7 +130,8 @@ namespace PhoneHost
             DependencyObject scope = Page;
             if (parts.Length == 2 && int.TryParse(parts[0], out int row))
             {
-                scope = VisualTreeHelper.GetChild(Tree(Page).OfType<ItemsControl>().First(), row);
+                ItemsControl list = Tree(Page).OfType<ItemsControl>().FirstOrDefault();
+                scope = list != null && row >= 0 && row < VisualTreeHelper.GetChildrenCount(list) ? VisualTreeHelper.GetChild(list, row) : null;
                 target = parts[1];
             }
             else
@@ -140,9 +143,9 @@ namespace PhoneHost
                     return;
                 }
             }
-            Button button = Tree(scope).OfType<Button>().FirstOrDefault(b => Convert.ToString(b.Content) == target);
-            if (button == null) throw new ArgumentException("No button " + target);
-            button.RaiseClick();
+            Button button = scope == null ? null : Tree(scope).OfType<Button>().FirstOrDefault(b => Convert.ToString(b.Content) == target);
+            if (button == null) output.WriteLine("no such button: " + string.Join(" ", parts));
+            else button.RaiseClick();
         }
 
         private GestureListener Gestures()

@@ -1,12 +1,15 @@
 // Stand-in for Microsoft.Phone.BackgroundTransfer: queued requests really download their URI with
 // HTTP into their DownloadLocation in isolated storage when the host lets transfers run, raising
 // progress and status events on the app's thread, and complete with the server's status code.
+// As on the phone the queue outlives the app: each change writes it to a file in isolated storage
+// that the app never reads, and each start of the app gets the requests back as new objects.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Net.Http;
+using System.Xml.Linq;
 
 namespace Microsoft.Phone.BackgroundTransfer
 {
@@ -37,7 +40,7 @@ namespace Microsoft.Phone.BackgroundTransfer
             RequestUri = requestUri;
         }
 
-        public string RequestId { get; } = Guid.NewGuid().ToString();
+        public string RequestId { get; private set; } = Guid.NewGuid().ToString();
         public Uri RequestUri { get; }
         public string Method { get; set; } = "GET";
         public Uri DownloadLocation { get; set; }
@@ -57,6 +60,7 @@ namespace Microsoft.Phone.BackgroundTransfer
         internal void SetStatus(TransferStatus status)
         {
             TransferStatus = status;
+            BackgroundTransferService.Save();
             TransferStatusChanged?.Invoke(this, new BackgroundTransferEventArgs(this));
         }
 
@@ -77,6 +81,35 @@ namespace Microsoft.Phone.BackgroundTransfer
                 // No server answered: the transfer completes without a status code.
             }
             SetStatus(TransferStatus.Completed);
+        }
+
+        internal XElement ToXml()
+        {
+            return new XElement("Request",
+                new XAttribute("RequestId", RequestId),
+                new XAttribute("RequestUri", RequestUri.OriginalString),
+                new XAttribute("DownloadLocation", DownloadLocation.OriginalString),
+                Tag == null ? null : new XAttribute("Tag", Tag),
+                new XAttribute("TransferPreferences", TransferPreferences),
+                new XAttribute("TransferStatus", TransferStatus),
+                new XAttribute("StatusCode", StatusCode),
+                new XAttribute("BytesReceived", BytesReceived),
+                new XAttribute("TotalBytesToReceive", TotalBytesToReceive));
+        }
+
+        internal static BackgroundTransferRequest FromXml(XElement saved)
+        {
+            return new BackgroundTransferRequest(new Uri((string)saved.Attribute("RequestUri")))
+            {
+                RequestId = (string)saved.Attribute("RequestId"),
+                DownloadLocation = new Uri((string)saved.Attribute("DownloadLocation"), UriKind.RelativeOrAbsolute),
+                Tag = (string)saved.Attribute("Tag"),
+                TransferPreferences = Enum.Parse<TransferPreferences>((string)saved.Attribute("TransferPreferences")),
+                TransferStatus = Enum.Parse<TransferStatus>((string)saved.Attribute("TransferStatus")),
+                StatusCode = (long)saved.Attribute("StatusCode"),
+                BytesReceived = (long)saved.Attribute("BytesReceived"),
+                TotalBytesToReceive = (long)saved.Attribute("TotalBytesToReceive"),
+            };
         }
 
         private void Save(Stream body)
@@ -102,6 +135,7 @@ namespace Microsoft.Phone.BackgroundTransfer
 
     public static class BackgroundTransferService
     {
+        private const string QueueFile = "BackgroundTransferQueue.xml";
         private static readonly List<BackgroundTransferRequest> queue = new List<BackgroundTransferRequest>();
 
         /// <summary>A new list each time, so the app may remove requests while it walks one.</summary>
@@ -120,11 +154,35 @@ namespace Microsoft.Phone.BackgroundTransfer
         public static void Remove(BackgroundTransferRequest request)
         {
             queue.Remove(request);
+            Save();
         }
 
         public static BackgroundTransferRequest Find(string requestId)
         {
             return queue.FirstOrDefault(r => r.RequestId == requestId);
+        }
+
+        /// <summary>The phone starts the app: the saved requests come back as new objects, with no handlers.</summary>
+        public static void Load()
+        {
+            queue.Clear();
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                if (!store.FileExists(QueueFile)) return;
+                using (IsolatedStorageFileStream file = store.OpenFile(QueueFile, FileMode.Open, FileAccess.Read))
+                {
+                    queue.AddRange(XElement.Load(file).Elements().Select(BackgroundTransferRequest.FromXml));
+                }
+            }
+        }
+
+        internal static void Save()
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (IsolatedStorageFileStream file = store.CreateFile(QueueFile))
+            {
+                new XElement("Requests", queue.Select(request => request.ToXml())).Save(file);
+            }
         }
 
         /// <summary>The host lets the queued transfers that are not completed run, one by one.</summary>

@@ -12,11 +12,7 @@ namespace Boku.Tests
         [Fact]
         public void Download_queues_the_chapter_and_a_finished_transfer_unpacks_every_page()
         {
-            Run("tap 0 Download", "ok");
-            Assert.Equal(2, Chapter(1).IsDownloaded);
-            Assert.Single(BackgroundTransferService.Requests);
-
-            Run("transfers");
+            Run("tap 0 Download", "ok", "transfers");
             Assert.Equal(1, Chapter(1).IsDownloaded);
             Assert.Equal(Enumerable.Range(1, 8).Select(page => string.Format("{0:000}.png", page)),
                 Store.GetFileNames("Shared/Download/SampleSeries/chapter01/Resource/*").OrderBy(name => name));
@@ -72,25 +68,28 @@ namespace Boku.Tests
         }
 
         [Fact]
-        public void Downloads_page_warns_once_for_transfers_left_waiting()
+        public void Downloads_page_warns_once_for_transfers_left_waiting_by_an_earlier_run()
         {
-            Run();
-            foreach (int chapterId in new[] { 1, 2 })
-            {
-                string tag = string.Format("{0}@SampleSeries@chapter0{0}.zip", chapterId);
-                BackgroundTransferService.Add(new BackgroundTransferRequest(new Uri("http://localhost:8000/SampleSeries/" + tag.Split('@')[2]))
-                {
-                    Tag = tag,
-                    DownloadLocation = new Uri("shared/transfers/" + tag, UriKind.Relative),
-                });
-                App.ViewModel.UpdateDownloadingById(chapterId);
-            }
-            BackgroundTransferService.ReportCondition(TransferStatus.WaitingForWiFi);
+            Run("tap 0 Download", "ok", "tap 1 Download", "ok");
 
-            string shown = Run("tap downloads");
+            string shown = Run("condition WaitingForWiFi", "tap downloads");
             Assert.Single(Regex.Matches(shown, "waiting for a WiFi connection"));
             Assert.Contains("There are no downloads.", shown);
+            Assert.Equal(0, Chapter(1).IsDownloaded);
             Assert.Equal(0, Chapter(2).IsDownloaded);
+        }
+
+        [Fact]
+        public void Downloads_page_unpacks_a_transfer_queued_before_a_restart()
+        {
+            Run("tap 0 Download", "ok");
+            Run("transfers");
+            Assert.Equal(2, Chapter(1).IsDownloaded);
+
+            string shown = Run("tap downloads");
+            Assert.Contains("There are no downloads.", shown);
+            Assert.Equal(1, Chapter(1).IsDownloaded);
+            Assert.Equal(8, Store.GetFileNames("Shared/Download/SampleSeries/chapter01/Resource/*").Length);
         }
     }
 }

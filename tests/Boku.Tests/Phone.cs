@@ -6,19 +6,17 @@ using System.Net.Sockets;
 using System.Threading;
 using Boku_to_Issho;
 using DBDataContext.Model;
-using Microsoft.Phone.BackgroundTransfer;
 using Xunit;
 
 namespace Boku.Tests
 {
-    /// <summary>Drives the console host with typed commands, from an empty isolated store.</summary>
+    /// <summary>Drives the console host with typed commands, from an empty isolated store and no queued transfers.</summary>
     [Collection("phone")]
     public abstract class PhoneTest
     {
         protected PhoneTest()
         {
             Store.Remove();
-            foreach (BackgroundTransferRequest request in BackgroundTransferService.Requests) BackgroundTransferService.Remove(request);
         }
 
         protected static IsolatedStorageFile Store
