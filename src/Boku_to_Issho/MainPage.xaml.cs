@@ -257,13 +257,14 @@ namespace Boku_to_Issho
             try
             {
                 // Events are hooked only after Add succeeds, and the status is processed once
-                // because it may already have changed.
+                // because it may already have changed. A request that processing removed, such as
+                // one already waiting, is reported as not queued.
                 BackgroundTransferService.Add(downloadRequest);
                 // Hook the status change event
                 downloadRequest.TransferStatusChanged += new EventHandler<BackgroundTransferEventArgs>(transfer_TransferStatusChanged);
                 downloadRequest.TransferProgressChanged += new EventHandler<BackgroundTransferEventArgs>(transfer_TransferProgressChanged);
                 ProcessTransfer(downloadRequest);
-                return true;
+                return BackgroundTransferService.Find(downloadRequest.RequestId) != null;
             }
             catch
             {
