@@ -100,32 +100,34 @@ namespace Boku_to_Issho
                 // copy the file to streamResourceInfo
                 using (Stream resource = GetResourceStream(new Uri("Database/MangaForYou.sdf", UriKind.Relative)).Stream)
                 {
-                    // The copy happens only when the Database directory does not yet exist. If the
-                    // directory exists but the file is gone, no copy is made.
+                    // The copy is made whenever the file is missing. It is written under another
+                    // name and renamed once complete, so a copy cut short is made again on the
+                    // next start.
                     if (!isoStore.DirectoryExists("/Shared/Database"))
                     {
                         isoStore.CreateDirectory("/Shared/Database");
-                        // if the path of isolastestoragefile it does not exit please create it now.
-                        //if not the file can't not init 
-                        if (!isoStore.FileExists("Shared/Database/MangaForYou.sdf"))
+                    }
+                    // if the path of isolastestoragefile it does not exit please create it now.
+                    //if not the file can't not init 
+                    if (!isoStore.FileExists("Shared/Database/MangaForYou.sdf"))
+                    {
+                        //create a blank copy of the source file since the original file can not move directly. 
+                        using (IsolatedStorageFileStream fileStream = isoStore.CreateFile("Shared/Database/MangaForYou.sdf.part"))
                         {
-                            //create a blank copy of the source file since the original file can not move directly. 
-                            using (IsolatedStorageFileStream fileStream = isoStore.CreateFile("Shared/Database/MangaForYou.sdf"))
-                            {
-                                // move the data to isolated stored
-                                byte[] data = new byte[4096];
-                                // Read returns 0 at end of stream, which ends the loop. Only
-                                // bytesRead bytes are written, so a short final block is not
-                                // padded with stale buffer contents.
-                                int bytesRead = -1;
+                            // move the data to isolated stored
+                            byte[] data = new byte[4096];
+                            // Read returns 0 at end of stream, which ends the loop. Only
+                            // bytesRead bytes are written, so a short final block is not
+                            // padded with stale buffer contents.
+                            int bytesRead = -1;
 
-                                while ((bytesRead = resource.Read(data, 0, data.Length)) > 0)
-                                {
-                                    fileStream.Write(data, 0, bytesRead);
-                                }
-                                //close the fileStream
+                            while ((bytesRead = resource.Read(data, 0, data.Length)) > 0)
+                            {
+                                fileStream.Write(data, 0, bytesRead);
                             }
+                            //close the fileStream
                         }
+                        isoStore.MoveFile("Shared/Database/MangaForYou.sdf.part", "Shared/Database/MangaForYou.sdf");
                     }
                 }
             }

@@ -17,6 +17,11 @@ namespace Boku.Tests
             App.ViewModel.UpdateCurrentIndexByChapterID(2, 5);
             Run();
             Assert.Equal(5, Chapter(2).CurrentIndex);
+
+            Store.DeleteFile("Shared/Database/MangaForYou.sdf");
+            Run();
+            Assert.Equal("Sample Series", App.ViewModel.AllMangas.Single().Name);
+            Assert.Equal(0, Chapter(2).CurrentIndex);
         }
 
         [Fact]
