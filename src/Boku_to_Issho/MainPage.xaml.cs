@@ -468,8 +468,8 @@ namespace Boku_to_Issho
                 foreach (BackgroundTransferRequest transferToRemove in BackgroundTransferService.Requests)
                 {
                     // Leaving for the home page drops every queued download, including ones for
-                    // other chapters, as the prompt warns.
-                    BackgroundTransferService.Remove(transferToRemove);
+                    // other chapters, as the prompt warns, and puts their chapters back to state 0.
+                    DownloadError(transferToRemove, 0);
                 }                
                 String uri = String.Format("/DirectoryPage.xaml");
                 this.NavigationService.Navigate(new Uri(uri, UriKind.Relative));
