@@ -50,6 +50,9 @@ namespace Boku_to_Issho
                 txtMangaName.Text = manga.Name;               
                 txtDescription.Text = manga.Description;
                 if (manga.IsCompleted) txtIsCompleted.Text = "Status: Completed."; else txtIsCompleted.Text = "Status: Ongoing";
+
+                // Transfers queued earlier, even in an earlier run, are hooked and processed here.
+                InitialTransferStatusCheck();
             }
             catch (OutOfMemoryException ex)
             {

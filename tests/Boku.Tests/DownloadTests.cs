@@ -67,26 +67,27 @@ namespace Boku.Tests
         }
 
         [Fact]
-        public void Downloads_page_warns_once_for_transfers_left_waiting_by_an_earlier_run()
+        public void Start_hooks_transfers_left_waiting_by_an_earlier_run_and_puts_their_chapters_back()
         {
             Run("tap 0 Download", "ok", "tap 1 Download", "ok");
 
             string shown = Run("condition WaitingForWiFi", "tap downloads");
-            Assert.Single(Regex.Matches(shown, "waiting for a WiFi connection"));
+            Assert.Equal(2, Regex.Matches(shown, "message: This device does not have wifi or  network connection.").Count);
             Assert.Contains("There are no downloads.", shown);
             Assert.Equal(0, Chapter(1).IsDownloaded);
             Assert.Equal(0, Chapter(2).IsDownloaded);
         }
 
         [Fact]
-        public void Downloads_page_unpacks_a_transfer_queued_before_a_restart()
+        public void Start_unpacks_a_transfer_that_finished_while_the_app_was_closed()
         {
             Run("tap 0 Download", "ok");
-            Run("transfers");
+            BackgroundTransferService.Load();
+            BackgroundTransferService.RunQueued();
             Assert.Equal(2, Chapter(1).IsDownloaded);
 
-            string shown = Run("tap downloads");
-            Assert.Contains("There are no downloads.", shown);
+            Run();
+            Assert.Empty(BackgroundTransferService.Requests);
             Assert.Equal(1, Chapter(1).IsDownloaded);
             Assert.Equal(8, Store.GetFileNames("Shared/Download/SampleSeries/chapter01/Resource/*").Length);
         }
