@@ -121,7 +121,7 @@ namespace Boku_to_Issho
 
         /// <summary>
         /// Completed with status 200 or 206 unpacks the archive and drops the request, and any
-        /// other nonzero code drops it as failed. A code of 0 keeps the request queued.
+        /// other code, 0 included, puts the chapter back to state 0 and drops it as failed.
         /// </summary>
         private void ProcessTransfer(BackgroundTransferRequest transfer)
         {
@@ -157,11 +157,12 @@ namespace Boku_to_Issho
                     {
                         // This does not mean the transfer was successful.
                         // Could be a server or disk space issue.
+                        DownloadError(transfer);
                     }
                     else
                     {
                         // The transfer was not successful.
-                        RemoveTransferRequest(transfer.RequestId);
+                        DownloadError(transfer);
                     }
                     break;
 

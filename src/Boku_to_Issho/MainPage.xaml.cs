@@ -164,12 +164,13 @@ namespace Boku_to_Issho
                     }                                         
                     else if(0== transfer.StatusCode)
                     {
-                        //Can't remove the request here. Do not know why it has status code = 0 before download process finishes.
-                        return;
+                        // No response arrived, as when no server answered: the chapter goes back
+                        // to state 0 and the request is removed.
+                        DownloadError(transfer, index);
                     }
-                    else // the download failed, so the request is removed
+                    else // the download failed, so the chapter is put back and the request is removed
                     {
-                        RemoveTransferRequest(transfer.RequestId);
+                        DownloadError(transfer, index);
                     }
                     break;
                 // Every waiting state is treated as a failure. The chapter is marked as needing

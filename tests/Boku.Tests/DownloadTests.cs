@@ -19,15 +19,17 @@ namespace Boku.Tests
         }
 
         [Fact]
-        public void A_failed_status_code_removes_the_request_and_leaves_the_chapter_queued()
+        public void A_failed_status_code_or_no_answer_removes_the_request_and_puts_the_chapter_back()
         {
             Run();
             Chapter(1).ChapterFileLink = "http://localhost:8000/SampleSeries/missing.zip";
+            Chapter(2).ChapterFileLink = "http://localhost:1/SampleSeries/chapter02.zip";
             App.ViewModel.SaveChangesToDB();
 
-            Run("tap 0 Download", "ok", "transfers");
+            Run("tap 0 Download", "ok", "tap 1 Download", "ok", "transfers");
             Assert.Empty(BackgroundTransferService.Requests);
-            Assert.Equal(2, Chapter(1).IsDownloaded);
+            Assert.Equal(0, Chapter(1).IsDownloaded);
+            Assert.Equal(0, Chapter(2).IsDownloaded);
             Assert.False(Store.DirectoryExists("Shared/Download/SampleSeries/chapter01"));
         }
 
