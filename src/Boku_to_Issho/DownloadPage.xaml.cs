@@ -271,8 +271,8 @@ namespace Boku_to_Issho
                             tag = transfer.Tag;
                         }
                     }
-                    // If no request matched, tag stays "" and int.Parse throws. The empty catch
-                    // below then swallows it, so nothing changes.
+                    // If no request matched, tag stays "" and int.Parse throws. The catch below
+                    // then shows the error, and nothing changes.
                     string[] splits = tag.Split('@');
                     int chapterId = int.Parse(splits[0]);
                     string zipFolder = splits[1];
@@ -285,7 +285,7 @@ namespace Boku_to_Issho
                     UpdateUI();
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
             
         }
         
