@@ -58,7 +58,7 @@ namespace Boku.Tests
         }
 
         [Fact]
-        public void Delete_removes_the_chapter_with_its_nested_folders_and_resets_it()
+        public void Delete_removes_the_chapter_with_its_nested_folders_and_resets_it_to_download_again()
         {
             Store.CreateDirectory(Resource + "/extra/deeper");
             Store.CreateFile(Resource + "/extra/deeper/page.png").Dispose();
@@ -72,6 +72,10 @@ namespace Boku.Tests
             Assert.Equal(0, Chapter(1).CurrentIndex);
             Assert.Contains("message: Erorr: ", shown);
             Assert.Empty(Images(shown));
+
+            Run("tap 0 Download", "ok", "transfers");
+            Assert.Equal(1, Chapter(1).IsDownloaded);
+            Assert.True(Store.FileExists(Resource + "/001.png"));
         }
     }
 }

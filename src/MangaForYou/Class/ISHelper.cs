@@ -40,70 +40,74 @@ namespace MangaForYou.Class
                     }
 
                     string fileUri = string.Format("shared/transfers/{0}", requestTag);
-                    MangaForYou.UnZipper unzipper = new MangaForYou.UnZipper(new IsolatedStorageFileStream(fileUri, FileMode.Open, isoFile));
-
-                    foreach (var i in unzipper.GetFileNamesInZip())
+                    // Closed when the walk ends, so the archive can be deleted or downloaded again.
+                    using (IsolatedStorageFileStream zipStream = new IsolatedStorageFileStream(fileUri, FileMode.Open, isoFile))
                     {
-                        try
+                        MangaForYou.UnZipper unzipper = new MangaForYou.UnZipper(zipStream);
+
+                        foreach (var i in unzipper.GetFileNamesInZip())
                         {
-                            // Entries with an empty name or any ".." segment are skipped, so
-                            // writes stay under unzipPath.
-                            if (!StaysInFolder(i))
+                            try
                             {
-                                continue;
-                            }
-                            // The extension is the text after the last '.' and is compared
-                            // case-sensitively. For example, "p/01.JPG" gives "JPG", matches
-                            // neither branch and is not extracted.
-                            ext = i.Substring(i.LastIndexOf(".") + 1);
-                            Stream stream = unzipper.GetFileStream(i);
+                                // Entries with an empty name or any ".." segment are skipped, so
+                                // writes stay under unzipPath.
+                                if (!StaysInFolder(i))
+                                {
+                                    continue;
+                                }
+                                // The extension is the text after the last '.' and is compared
+                                // case-sensitively. For example, "p/01.JPG" gives "JPG", matches
+                                // neither branch and is not extracted.
+                                ext = i.Substring(i.LastIndexOf(".") + 1);
+                                Stream stream = unzipper.GetFileStream(i);
 
-                            // Pages keep their path inside the archive, relative to unzipPath.
-                            if (ext == "htm")
+                                // Pages keep their path inside the archive, relative to unzipPath.
+                                if (ext == "htm")
+                                {
+                                    try
+                                    {
+                                        StreamReader textReader = new StreamReader(stream);
+                                        string text = textReader.ReadToEnd();
+
+                                        StreamWriter textWriter = new StreamWriter(new IsolatedStorageFileStream(string.Format("{0}/{1}", unzipPath, i), FileMode.Create, isoFile));
+                                        textWriter.Write(text);
+                                        textWriter.Close();
+                                    }
+                                    catch (Exception)
+                                    {
+                                    }
+                                }
+
+                                if (ext == "jpg" || ext == "png")
+                                {
+                                    try
+                                    {
+                                        // Images are flattened into Resource by file name, so
+                                        // same-named images from different folders overwrite each
+                                        // other.
+                                        fileName = i.Substring(i.LastIndexOf("/") + 1);
+                                        IsolatedStorageFileStream fileStream = isoFile.CreateFile(string.Format("{0}/Resource/{1}", unzipPath, fileName));
+                                        // The whole entry is read into one buffer sized to the
+                                        // stream's length. Large images can throw
+                                        // OutOfMemoryException, which is reported to the user.
+                                        byte[] buffer = new byte[stream.Length];
+                                        stream.Read(buffer, 0, buffer.Length);
+                                        fileStream.Write(buffer, 0, buffer.Length);
+                                        fileStream.Flush();
+                                        fileStream.Close();
+                                    }
+                                    catch (OutOfMemoryException ome)
+                                    {
+                                        System.Windows.MessageBox.Show("There is not enough memory to unzip file. Delete chapter and download again.");
+                                    }
+                                    catch (Exception)
+                                    {
+                                    }
+                                }
+                            }
+                            catch (Exception)
                             {
-                                try
-                                {
-                                    StreamReader textReader = new StreamReader(stream);
-                                    string text = textReader.ReadToEnd();
-
-                                    StreamWriter textWriter = new StreamWriter(new IsolatedStorageFileStream(string.Format("{0}/{1}", unzipPath, i), FileMode.Create, isoFile));
-                                    textWriter.Write(text);
-                                    textWriter.Close();
-                                }
-                                catch (Exception)
-                                {
-                                }
                             }
-
-                            if (ext == "jpg" || ext == "png")
-                            {
-                                try
-                                {
-                                    // Images are flattened into Resource by file name, so
-                                    // same-named images from different folders overwrite each
-                                    // other.
-                                    fileName = i.Substring(i.LastIndexOf("/") + 1);
-                                    IsolatedStorageFileStream fileStream = isoFile.CreateFile(string.Format("{0}/Resource/{1}", unzipPath, fileName));
-                                    // The whole entry is read into one buffer sized to the
-                                    // stream's length. Large images can throw
-                                    // OutOfMemoryException, which is reported to the user.
-                                    byte[] buffer = new byte[stream.Length];
-                                    stream.Read(buffer, 0, buffer.Length);
-                                    fileStream.Write(buffer, 0, buffer.Length);
-                                    fileStream.Flush();
-                                    fileStream.Close();
-                                }
-                                catch (OutOfMemoryException ome)
-                                {
-                                    System.Windows.MessageBox.Show("There is not enough memory to unzip file. Delete chapter and download again.");
-                                }
-                                catch (Exception)
-                                {
-                                }
-                            }
-                        }
-                        catch (Exception)
-                        {
                         }
                     }
 
