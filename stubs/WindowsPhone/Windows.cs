@@ -124,17 +124,28 @@ namespace System.Windows
             return stream == null ? null : new StreamResourceInfo(stream, null);
         }
 
-        /// <summary>An entry of the zip archive in zipPackageStreamResourceInfo, or null.</summary>
+        /// <summary>
+        /// An entry of the zip archive in zipPackageStreamResourceInfo, or null. The archive stream
+        /// keeps its position.
+        /// </summary>
         public static StreamResourceInfo GetResourceStream(StreamResourceInfo zipPackageStreamResourceInfo, Uri uriResource)
         {
-            using (var zip = new ZipArchive(zipPackageStreamResourceInfo.Stream, ZipArchiveMode.Read, true))
+            long position = zipPackageStreamResourceInfo.Stream.Position;
+            try
             {
-                ZipArchiveEntry entry = zip.GetEntry(uriResource.OriginalString.TrimStart('/'));
-                if (entry == null) return null;
-                var copy = new MemoryStream();
-                using (Stream data = entry.Open()) data.CopyTo(copy);
-                copy.Position = 0;
-                return new StreamResourceInfo(copy, null);
+                using (var zip = new ZipArchive(zipPackageStreamResourceInfo.Stream, ZipArchiveMode.Read, true))
+                {
+                    ZipArchiveEntry entry = zip.GetEntry(uriResource.OriginalString.TrimStart('/'));
+                    if (entry == null) return null;
+                    var copy = new MemoryStream();
+                    using (Stream data = entry.Open()) data.CopyTo(copy);
+                    copy.Position = 0;
+                    return new StreamResourceInfo(copy, null);
+                }
+            }
+            finally
+            {
+                zipPackageStreamResourceInfo.Stream.Position = position;
             }
         }
     }
