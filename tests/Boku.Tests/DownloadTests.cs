@@ -1,6 +1,9 @@
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Boku_to_Issho;
+using MangaForYou.Class;
 using Microsoft.Phone.BackgroundTransfer;
 using Xunit;
 
@@ -16,6 +19,33 @@ namespace Boku.Tests
             Assert.Equal(Enumerable.Range(1, 8).Select(page => string.Format("{0:000}.png", page)),
                 Store.GetFileNames("Shared/Download/SampleSeries/chapter01/Resource/*").OrderBy(name => name));
             Assert.Empty(BackgroundTransferService.Requests);
+        }
+
+        /// <summary>A stream that cannot seek, so an archive written to it has its sizes after each entry's data.</summary>
+        private class Streamed : MemoryStream
+        {
+            public override bool CanSeek { get { return false; } }
+        }
+
+        [Fact]
+        public void Unpacking_reads_a_streamed_archive_with_non_ascii_names_and_keeps_a_page_in_its_folder()
+        {
+            Run();
+            var archive = new Streamed();
+            using (var zip = new ZipArchive(archive, ZipArchiveMode.Create))
+            {
+                foreach (string name in new[] { "ページ/001.png", "pages/index.htm", "ページ/002.png" })
+                {
+                    using (var entry = new StreamWriter(zip.CreateEntry(name).Open())) entry.Write(name);
+                }
+            }
+            Store.CreateDirectory("shared/transfers");
+            using (Stream file = Store.CreateFile("shared/transfers/1@SampleSeries@chapter01.zip")) file.Write(archive.ToArray());
+
+            ISHelper.WorkWithZipFile("1@SampleSeries@chapter01.zip");
+            Assert.Equal(new[] { "001.png", "002.png" },
+                Store.GetFileNames("Shared/Download/SampleSeries/chapter01/Resource/*").OrderBy(name => name));
+            Assert.True(Store.FileExists("Shared/Download/SampleSeries/chapter01/pages/index.htm"));
         }
 
         [Fact]

@@ -61,7 +61,8 @@ namespace MangaForYou.Class
                                 ext = i.Substring(i.LastIndexOf(".") + 1);
                                 Stream stream = unzipper.GetFileStream(i);
 
-                                // Pages keep their path inside the archive, relative to unzipPath.
+                                // Pages keep their path inside the archive, relative to unzipPath,
+                                // and their folder is created first.
                                 if (ext == "htm")
                                 {
                                     try
@@ -69,9 +70,12 @@ namespace MangaForYou.Class
                                         StreamReader textReader = new StreamReader(stream);
                                         string text = textReader.ReadToEnd();
 
-                                        StreamWriter textWriter = new StreamWriter(new IsolatedStorageFileStream(string.Format("{0}/{1}", unzipPath, i), FileMode.Create, isoFile));
-                                        textWriter.Write(text);
-                                        textWriter.Close();
+                                        isoFile.CreateDirectory(string.Format("{0}/{1}", unzipPath, i.Substring(0, i.LastIndexOf("/") + 1)));
+                                        using (StreamWriter textWriter = new StreamWriter(new IsolatedStorageFileStream(string.Format("{0}/{1}", unzipPath, i), FileMode.Create, isoFile)))
+                                        {
+                                            textWriter.Write(text);
+                                            textWriter.Close();
+                                        }
                                     }
                                     catch (Exception)
                                     {
@@ -86,15 +90,17 @@ namespace MangaForYou.Class
                                         // same-named images from different folders overwrite each
                                         // other.
                                         fileName = i.Substring(i.LastIndexOf("/") + 1);
-                                        IsolatedStorageFileStream fileStream = isoFile.CreateFile(string.Format("{0}/Resource/{1}", unzipPath, fileName));
-                                        // The whole entry is read into one buffer sized to the
-                                        // stream's length. Large images can throw
-                                        // OutOfMemoryException, which is reported to the user.
-                                        byte[] buffer = new byte[stream.Length];
-                                        stream.Read(buffer, 0, buffer.Length);
-                                        fileStream.Write(buffer, 0, buffer.Length);
-                                        fileStream.Flush();
-                                        fileStream.Close();
+                                        using (IsolatedStorageFileStream fileStream = isoFile.CreateFile(string.Format("{0}/Resource/{1}", unzipPath, fileName)))
+                                        {
+                                            // The whole entry is read into one buffer sized to the
+                                            // stream's length. Large images can throw
+                                            // OutOfMemoryException, which is reported to the user.
+                                            byte[] buffer = new byte[stream.Length];
+                                            stream.Read(buffer, 0, buffer.Length);
+                                            fileStream.Write(buffer, 0, buffer.Length);
+                                            fileStream.Flush();
+                                            fileStream.Close();
+                                        }
                                     }
                                     catch (OutOfMemoryException ome)
                                     {
