@@ -61,7 +61,8 @@ public class FindingExistingFilesAndDirectories
             dirName = dirName + "/";
         }
         List<String> fNames = new List<String>(storeFile.GetFileNames(pattern));
-        foreach (String sdir in GetAllDirectories(pattern,storeFile))
+        // Every subdirectory is searched, whatever the file pattern.
+        foreach (String sdir in GetAllDirectories(dirName + "*",storeFile))
             foreach (String filename in storeFile.GetFileNames(dirName + sdir + "/" + fName))
                 fNames.Add(sdir + "/" + filename);
 
