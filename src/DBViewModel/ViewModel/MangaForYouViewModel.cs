@@ -17,9 +17,9 @@ namespace DBViewModel.ViewModel
         private MangaForYouDataContext MangaForYouDB;
 
         // Class constructor, create the data context object.
-        public MangaForYouViewModel(string toDoDBConnectionString)
+        public MangaForYouViewModel(string connectionString)
         {
-            MangaForYouDB = new MangaForYouDataContext(toDoDBConnectionString);
+            MangaForYouDB = new MangaForYouDataContext(connectionString);
         }
         // Write changes in the data context to the database.
         public void SaveChangesToDB()
