@@ -148,7 +148,7 @@ namespace Boku_to_Issho
                         int chapterId = int.Parse(temp[0]);
                         string folderName = temp[1];
                         string fileName = temp[2];
-                        string fileNameNave = fileName.Substring(0, fileName.LastIndexOf("."));          
+                        string chapterFileName = fileName.Substring(0, fileName.LastIndexOf("."));          
                         Chapter chapter = App.ViewModel.GetChaptersById(chapterId);         
                         // A value of 2 is the state set by UpdateDownloadingById when the download
                         // was queued. The check keeps a repeated Completed event from unpacking
@@ -216,7 +216,7 @@ namespace Boku_to_Issho
             int chapterId = int.Parse(temp[0]);
             string folderName = temp[1];
             string fileName = temp[2];
-            string fileNameNave = fileName.Substring(0, fileName.LastIndexOf("."));
+            string chapterFileName = fileName.Substring(0, fileName.LastIndexOf("."));
             App.ViewModel.UpdateNeedToDownloadByChapterId(chapterId);
             RemoveTransferRequest(transfer.RequestId);
             }
