@@ -45,21 +45,21 @@ namespace MangaForYou.Class
                     {
                         MangaForYou.UnZipper unzipper = new MangaForYou.UnZipper(zipStream);
 
-                        foreach (var i in unzipper.GetFileNamesInZip())
+                        foreach (var entryName in unzipper.GetFileNamesInZip())
                         {
                             try
                             {
                                 // Entries with an empty name or any ".." segment are skipped, so
                                 // writes stay under unzipPath.
-                                if (!StaysInFolder(i))
+                                if (!StaysInFolder(entryName))
                                 {
                                     continue;
                                 }
                                 // The extension is the text after the last '.' and is compared
                                 // case-sensitively. For example, "p/01.JPG" gives "JPG", matches
                                 // neither branch and is not extracted.
-                                ext = i.Substring(i.LastIndexOf(".") + 1);
-                                Stream stream = unzipper.GetFileStream(i);
+                                ext = entryName.Substring(entryName.LastIndexOf(".") + 1);
+                                Stream stream = unzipper.GetFileStream(entryName);
 
                                 // Pages keep their path inside the archive, relative to unzipPath,
                                 // and their folder is created first.
@@ -70,8 +70,8 @@ namespace MangaForYou.Class
                                         StreamReader textReader = new StreamReader(stream);
                                         string text = textReader.ReadToEnd();
 
-                                        isoFile.CreateDirectory(string.Format("{0}/{1}", unzipPath, i.Substring(0, i.LastIndexOf("/") + 1)));
-                                        using (StreamWriter textWriter = new StreamWriter(new IsolatedStorageFileStream(string.Format("{0}/{1}", unzipPath, i), FileMode.Create, isoFile)))
+                                        isoFile.CreateDirectory(string.Format("{0}/{1}", unzipPath, entryName.Substring(0, entryName.LastIndexOf("/") + 1)));
+                                        using (StreamWriter textWriter = new StreamWriter(new IsolatedStorageFileStream(string.Format("{0}/{1}", unzipPath, entryName), FileMode.Create, isoFile)))
                                         {
                                             textWriter.Write(text);
                                             textWriter.Close();
@@ -89,7 +89,7 @@ namespace MangaForYou.Class
                                         // Images are flattened into Resource by file name, so
                                         // same-named images from different folders overwrite each
                                         // other.
-                                        fileName = i.Substring(i.LastIndexOf("/") + 1);
+                                        fileName = entryName.Substring(entryName.LastIndexOf("/") + 1);
                                         using (IsolatedStorageFileStream fileStream = isoFile.CreateFile(string.Format("{0}/Resource/{1}", unzipPath, fileName)))
                                         {
                                             // The whole entry is read into one buffer sized to the
