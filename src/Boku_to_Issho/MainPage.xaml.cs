@@ -46,7 +46,7 @@ namespace Boku_to_Issho
                 ListChapter.ItemsSource = App.ViewModel.AllChapters;
 
                 //Init manga information
-                manga = App.ViewModel.GetMangarById(mangaId);
+                manga = App.ViewModel.GetMangaById(mangaId);
                 txtMangaName.Text = manga.Name;               
                 txtDescription.Text = manga.Description;
                 if (manga.IsCompleted) txtIsCompleted.Text = "Status: Completed."; else txtIsCompleted.Text = "Status: Ongoing";

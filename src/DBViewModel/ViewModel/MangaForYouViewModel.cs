@@ -173,7 +173,7 @@ namespace DBViewModel.ViewModel
         /// </summary>
         /// <param name="mangaId"></param>
         /// <returns></returns>
-        public Manga GetMangarById(int mangaId)
+        public Manga GetMangaById(int mangaId)
         {
             var manga = (from mangas in MangaForYouDB.Mangas where mangas.MangaId == mangaId select mangas).First();
             return manga;
