@@ -67,7 +67,7 @@ public class UIHelper
     /// <summary>
     /// Starts at current itself and walks up the visual tree. Returns null when no ancestor is a T.
     /// </summary>
-    public static T FindAnchestor<T>(DependencyObject current) where T : DependencyObject
+    public static T FindAncestor<T>(DependencyObject current) where T : DependencyObject
     {
         do
         {

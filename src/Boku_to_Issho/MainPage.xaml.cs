@@ -353,7 +353,7 @@ namespace Boku_to_Issho
             try
             {
                 Button button = (Button)sender;
-                ListBoxItem listBoxItem = UIHelper.FindAnchestor<ListBoxItem>(button);
+                ListBoxItem listBoxItem = UIHelper.FindAncestor<ListBoxItem>(button);
 
                 // The chapter is taken from the row containing the button rather than from the
                 // selected item.
